@@ -9,7 +9,7 @@ namespace Drasavex.Classes
         /// A null culture falls back to the current UI culture. Only the neutral language is used,
         /// so "pt-BR" gives "pt" and "de-DE" gives "en".
         /// </summary>
-        public static string Lang(CultureInfo ui)
+        public static string Lang(CultureInfo ui = null)
         {
             var l = (ui ?? CultureInfo.CurrentUICulture).TwoLetterISOLanguageName.ToLowerInvariant();
             // Always returns a lowercase code that one of the message switches knows. Any other
