@@ -13,7 +13,7 @@ namespace Drasavex.New_Controls
     public class CardButton : Button
     {
         private readonly TextBlock _name = new TextBlock { Foreground = Brushes.White, FontSize = 16, FontWeight = FontWeights.Bold };
-        private readonly TextBlock _status = new TextBlock { Foreground = Brushes.Gray, FontSize = 11 };
+        private readonly TextBlock _status = new TextBlock { FontSize = 11 };
         private bool _loaded;
         private bool _isSelected;
 
@@ -25,7 +25,6 @@ namespace Drasavex.New_Controls
             Content = panel;
             HorizontalContentAlignment = HorizontalAlignment.Left;
             Background = new SolidColorBrush(Color.FromArgb(0xCC, 0x06, 0x15, 0x1E));
-            BorderThickness = new Thickness(1);
             IsSelected = false;
             ShowStatus(OnlineStatus.Automatic, 0);
 
