@@ -692,10 +692,12 @@ namespace Drasavex
                         var targets = new List<string>(Directory.GetFiles(exeDir, Path.GetFileName(exePath) + "*.old"))
                         {
                             Path.Combine(exeDir, "DrasavexUpdaterHelper.exe"),
-                            Path.Combine(exeDir, "DrasavexUpdaterHelper.exe.download"),
-                            // Órfão do helper antigo: era apagado antes de cada verificação, agora sai aqui.
-                            Path.Combine(exeDir, "launcher_selfupdate.txt")
+                            Path.Combine(exeDir, "DrasavexUpdaterHelper.exe.download")
                         };
+                        // Orphan of the old helper: only once the state lives in local app data,
+                        // since otherwise it is SelfUpdateGuard's fallback state file.
+                        if (SelfUpdateGuard.AppDataPath is string appDataPath && File.Exists(appDataPath))
+                            targets.Add(Path.Combine(exeDir, "launcher_selfupdate.txt"));
                         // Sobra de download antigo: só é removida na primeira passada
                         if (attempt == 0)
                             targets.Add(Path.Combine(exeDir, "Drasavex_new.exe"));
@@ -745,7 +747,7 @@ namespace Drasavex
         {
             private const string FileName = "selfupdate.txt";
 
-            private static string? AppDataPath
+            public static string? AppDataPath
             {
                 get
                 {
@@ -856,7 +858,7 @@ namespace Drasavex
                         return;
                     }
 
-                    Process.Start(exeRun);
+                    Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeRun));
                     this.WindowState = WindowState.Minimized;
                 }
                 else CheckForUpdates();

@@ -66,6 +66,8 @@ namespace Drasavex.Classes
         private static readonly SemaphoreSlim _updateCheckSemaphore = new SemaphoreSlim(1, 1);
         private static readonly SemaphoreSlim _unzipSemaphore = new SemaphoreSlim(1, 1);
         private WebClient client = new WebClient();
+        private readonly List<Tuple<WebClient, Stopwatch>> downloadContexts = new List<Tuple<WebClient, Stopwatch>>();
+        private volatile bool cancelled;
         private Stopwatch SWSpeed = new Stopwatch();
         private readonly ConcurrentDictionary<string, long> activeDownloads = new ConcurrentDictionary<string, long>();
         private readonly ConcurrentDictionary<string, bool> loggedDownloads = new ConcurrentDictionary<string, bool>();
@@ -324,7 +326,6 @@ namespace Drasavex.Classes
             var tasks = new List<Task>();
             int totalFiles = DownloadData.DownloadList.Count;
             int completedFiles = 0;
-            var downloadContexts = new List<Tuple<WebClient, Stopwatch>>();
             var sessionDb = DownloadManifest.GetDatabase();
             int sessionDbClosed = 0;
             Action closeSessionDb = () =>
@@ -335,7 +336,8 @@ namespace Drasavex.Classes
             Func<Task> onAllDone = async () =>
             {
                 closeSessionDb();
-                await FinalizeDownloadAsync();
+                if (!cancelled)
+                    await FinalizeDownloadAsync();
             };
 
             await Task.Run(async () =>
@@ -346,10 +348,13 @@ namespace Drasavex.Classes
                     var modifiedTime = DownloadData.ModifiedTimeList[i];
                     var hash = DownloadData.HashList[i];
                     await semaphore.WaitAsync();
+                    if (cancelled)
+                        break;
                     var tcs = new TaskCompletionSource<bool>();
                     var client = new WebClient();
                     var swSpeed = new Stopwatch();
-                    downloadContexts.Add(Tuple.Create(client, swSpeed));
+                    lock (downloadContexts)
+                        downloadContexts.Add(Tuple.Create(client, swSpeed));
                     string remoteUrl = item.Key;
                     string localPath = item.Value;
 
@@ -524,7 +529,9 @@ namespace Drasavex.Classes
         {
             launcherWindow.Dispatcher.Invoke(new Action(() =>
             {
-                client.CancelAsync();
+                cancelled = true;
+                lock (downloadContexts)
+                    downloadContexts.ForEach(t => t.Item1.CancelAsync());
                 launcherWindow.GridDLSize.Visibility = Visibility.Collapsed;
                 launcherWindow.SPDLPlaceholder.Visibility = Visibility.Visible;
                 launcherWindow.GridDLName.Visibility = Visibility.Collapsed;

@@ -71,7 +71,7 @@ namespace Drasavex.Classes
         public static Version ParseVersion(string v)
         {
             if (v == null) return null;
-            v = v.Trim().TrimStart('v', 'V').Trim('\uFEFF');
+            v = v.Trim().Trim('\uFEFF').TrimStart('v', 'V');
             if (!Version.TryParse(v, out var p)) return null;
             return Normalize4(p);
         }

@@ -37,6 +37,8 @@ namespace Drasavex.Tests
             var state = new SelfUpdateState();
             Assert.Equal(SelfUpdateDecision.UpToDate, state.Decide("1.2.0.0", "v1.2", Now));
             Assert.Equal(SelfUpdateDecision.Update, state.Decide("1.2.0.0", "1.3.0.0", Now));
+            // A version file saved with a byte-order mark before the "v".
+            Assert.Equal(SelfUpdateDecision.Update, state.Decide("1.2.0.0", "\uFEFFv1.3", Now));
 
             state.RecordFailure("1.3.0.0", Now);
             Assert.Equal(SelfUpdateDecision.Update, state.Decide("1.2.0.0", "1.3.0.0", Now));
