@@ -65,7 +65,6 @@ namespace Drasavex.Classes
         public static bool IsCancelRequested = false;
         private static readonly SemaphoreSlim _updateCheckSemaphore = new SemaphoreSlim(1, 1);
         private static readonly SemaphoreSlim _unzipSemaphore = new SemaphoreSlim(1, 1);
-        private WebClient client = new WebClient();
         private readonly List<Tuple<WebClient, Stopwatch>> downloadContexts = new List<Tuple<WebClient, Stopwatch>>();
         private volatile bool cancelled;
         private Stopwatch SWSpeed = new Stopwatch();
