@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Drasavex.Tests
 {
-    // The manifest that the check (job 3) and the downloads (job 4) keep.
+    // The manifest that the check and the downloads keep.
     public class DownloadManifestTests
     {
         private static string NewPath() => "C:\\Drasavex\\\\system/" + Guid.NewGuid().ToString("N") + ".dat";

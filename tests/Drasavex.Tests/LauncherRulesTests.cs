@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Drasavex.Tests
 {
-    // The rules behind the start (job 1) and the self-update (job 2).
+    // The rules behind the start and the self-update.
     public class LauncherRulesTests
     {
         private static readonly DateTime Now = new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);

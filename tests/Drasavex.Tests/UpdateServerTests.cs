@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Drasavex.Tests
 {
-    // The file list (job 3) and the server status (job 8), read by JSONLib from the update
+    // The file list and the server status, read by JSONLib from the update
     // server stand-in that each test starts on a free localhost port.
     public sealed class UpdateServerTests : IDisposable
     {
