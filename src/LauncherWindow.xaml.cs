@@ -1307,7 +1307,7 @@ namespace Drasavex
             e.Handled = true;
         }
 
-        private void Trigger_Local(object sender, KeyEventArgs e)
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if ((Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Shift))
                 == ModifierKeys.Control)
