@@ -843,7 +843,7 @@ namespace Drasavex
         public static string exeRun = Downloader.GetGameExeRelativePath();
         public static long lastCheckedForUpdates = 0;
         private static bool _updateBlockedShown = false;
-        private static string FORCE_DELETE_CHECK_URL = AppDomain.CurrentDomain.BaseDirectory + "/extra.json";
+        private static string FORCE_DELETE_CHECK_FILE = AppDomain.CurrentDomain.BaseDirectory + "/extra.json";
 
         // Check for update & start or repair donwload
         private void PlayButton_Click(object sender, RoutedEventArgs e)
@@ -1048,11 +1048,9 @@ namespace Drasavex
         {
             try
             {
-                string filePath = FORCE_DELETE_CHECK_URL;
-
-                if (File.Exists(filePath))
+                if (File.Exists(FORCE_DELETE_CHECK_FILE))
                 {
-                    string json = await Task.Run(() => File.ReadAllText(filePath));
+                    string json = await Task.Run(() => File.ReadAllText(FORCE_DELETE_CHECK_FILE));
 
                     dynamic data = JsonConvert.DeserializeObject(json)!;
 
@@ -1085,7 +1083,7 @@ namespace Drasavex
                 var data = new { force_deleted = status };
                 string jsonData = JsonConvert.SerializeObject(data);
 
-                await Task.Run(() => File.WriteAllText(FORCE_DELETE_CHECK_URL, jsonData));
+                await Task.Run(() => File.WriteAllText(FORCE_DELETE_CHECK_FILE, jsonData));
             }
             catch (Exception)
             {
