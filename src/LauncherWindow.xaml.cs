@@ -198,7 +198,7 @@ namespace Drasavex
                     break;
             }
 
-            return (IntPtr)0;
+            return IntPtr.Zero;
         }
 
         // Handles the WM_GETMINMAXINFO message to tell Windows the correct maximized size and position

@@ -320,8 +320,7 @@ namespace Drasavex.Classes
                 launcherWindow.DownloadBar2.Visibility = Visibility.Visible;
             }));
 
-            int maxThreads = MAX_THREADS;
-            var semaphore = new SemaphoreSlim(maxThreads);
+            var semaphore = new SemaphoreSlim(MAX_THREADS);
             var tasks = new List<Task>();
             int totalFiles = DownloadData.DownloadList.Count;
             int completedFiles = 0;
@@ -759,8 +758,7 @@ namespace Drasavex.Classes
 
         public static DateTime UnixTimeStampToDateTime(double unixTimeStamp)
         {
-            System.DateTime dtDateTime = new System.DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc);
-            dtDateTime = dtDateTime.AddSeconds(unixTimeStamp).ToLocalTime();return dtDateTime;
+            return new System.DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc).AddSeconds(unixTimeStamp).ToLocalTime();
         }
 
         private static async Task<bool> IsFileDifferent(LiteDB.LiteDatabase db, long _rFileSize, long _rModifiedTime, string _localFilePath, string _rHash = "")
