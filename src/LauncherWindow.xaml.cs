@@ -1191,7 +1191,7 @@ namespace Drasavex
             Play_Local2.IsSelected = false;
 
             JSONLib.api_type_key = "gamefiles_list_s3";
-            Downloader.CurrentSystemFolder = "system";
+            Downloader.CurrentSystemFolder = Downloader.SYSTEM_FOLDER_MAIN;
             exeRun = Downloader.GetGameExeRelativePath();
             app_selected.Text = "Selected: Ascension";
 

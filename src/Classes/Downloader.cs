@@ -24,7 +24,7 @@ namespace Drasavex.Classes
         public static string GameFilesFolderUrl = Settings.Default.LauncherAPIUrl + "/gamefilesS3";
         private static readonly string[] SizeSuffixes =
                    { "bytes", "KB", "MB", "GB", "TB", "PB", "EB", "ZB", "YB" };
-        public static string CurrentSystemFolder = @"system";
+        public static string CurrentSystemFolder = SYSTEM_FOLDER_MAIN;
         public const string SYSTEM_FOLDER_MAIN = @"system";
         public const string GAME_EXE_NAME = "L2.exe";
         public static List<JSONLib.FilesList> CachedServerFiles { get; set; } = new List<JSONLib.FilesList>();
